@@ -500,6 +500,7 @@ namespace WoLongCZ
                 {
                     Log("[CHYBA] Instalace fontu selhala: " + ex.Message, Color.Red);
                     Log("Texty byly nainstalovany, fonty nikoliv.", Color.Yellow);
+                    hasFonts = false;
                 }
                 step++;
                 progressBar.Value = step;
@@ -520,11 +521,10 @@ namespace WoLongCZ
             string rdbPath = Path.Combine(mpkDir, RdbFileName);
             string binPath = Path.Combine(mpkDir, BinFileName);
 
-            // Without both index files the font step ends here. The text archive stays installed.
+            // Without both index files the font step fails. The text archive stays installed.
             if (!File.Exists(rdbPath) || !File.Exists(binPath))
             {
-                Log("  [CHYBA] RDB soubory nenalezeny v motor_package/", Color.Red);
-                return;
+                throw new FileNotFoundException("RDB soubory nenalezeny v motor_package/");
             }
 
             // Parse repack info

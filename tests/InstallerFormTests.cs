@@ -179,7 +179,7 @@ namespace WoLongCZ
         {
             File.Delete(rdb);
             File.Delete(bin);
-            Assert.Contains("[CHYBA] RDB soubory nenalezeny v motor_package/", Run(game, InstallButton));
+            Assert.Contains("[CHYBA] Instalace fontu selhala: RDB soubory nenalezeny v motor_package/", Run(game, InstallButton));
             Assert.Equal(Resource("archive_06.lnk.enc"), File.ReadAllBytes(archive));
         }
     }
