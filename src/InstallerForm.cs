@@ -477,15 +477,15 @@ namespace WoLongCZ
                 byte[] repackInfo = CryptoHelper.Decrypt(repackInfoEnc);
                 Log("  repack_info: " + repackInfo.Length + " B", Color.Gray);
 
-                byte[] fontPatch = CryptoHelper.Decrypt(fontPatchEnc);
-                Log("  font_patch: desifrovano (" + (fontPatch.Length / 1024 / 1024) + " MB komprimovano)", Color.Gray);
+                byte[] fontPatchGz = CryptoHelper.Decrypt(fontPatchEnc);
+                Log("  font_patch: desifrovano (" + (fontPatchGz.Length / 1024 / 1024) + " MB komprimovano)", Color.Gray);
 
-                byte[] fontPatchGz = CryptoHelper.DecompressGZip(fontPatch);
-                Log("  font_patch: dekomprimovano (" + (fontPatchGz.Length / 1024 / 1024) + " MB)", Color.FromArgb(218, 165, 32));
+                byte[] fontPatch = CryptoHelper.DecompressGZip(fontPatchGz);
+                Log("  font_patch: dekomprimovano (" + (fontPatch.Length / 1024 / 1024) + " MB)", Color.FromArgb(218, 165, 32));
 
                 // Dropping the reference lets the compressed buffer be collected before the large
                 // file copies.
-                fontPatch = null; // free compressed memory
+                fontPatchGz = null; // free compressed memory
                 step++;
                 progressBar.Value = step;
 
@@ -494,7 +494,7 @@ namespace WoLongCZ
                 // A font failure is logged but leaves the already written texts in place.
                 try
                 {
-                    InstallFonts(gamePath, fontPatchGz, repackInfo);
+                    InstallFonts(gamePath, fontPatch, repackInfo);
                 }
                 catch (Exception ex)
                 {
