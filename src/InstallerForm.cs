@@ -367,7 +367,7 @@ namespace WoLongCZ
         /// </summary>
         private bool ValidateGamePath(string gamePath)
         {
-            return Directory.Exists(Path.Combine(gamePath, "archive")) &&
+            return Directory.Exists(Path.Combine(gamePath, ValidationFolder)) &&
                    Directory.Exists(Path.Combine(gamePath, FontSubPath));
         }
 
@@ -731,11 +731,11 @@ namespace WoLongCZ
             bool restored = false;
 
             // Restore text files
-            string pPath = Path.Combine(gamePath, "archive");
+            string paksPath = Path.Combine(gamePath, PaksSubPath);
             Log("[1/2] Obnovuji textove soubory...", Color.White);
             foreach (var pakFile in PakFiles)
             {
-                string gamePakFile = Path.Combine(pPath, pakFile);
+                string gamePakFile = Path.Combine(paksPath, pakFile);
                 string backupPakFile = gamePakFile + BackupSuffix;
                 if (File.Exists(backupPakFile))
                 {
