@@ -628,15 +628,14 @@ namespace WoLongCZ
                     rdbData[pos + 2] != 0x52 || rdbData[pos + 3] != 0x4B) break;
 
                 long ikChunkSize = BitConverter.ToInt64(rdbData, pos + 8);
-                long ikReserveSize = BitConverter.ToInt64(rdbData, pos + 16);
+                long ikPathSize = BitConverter.ToInt64(rdbData, pos + 16);
                 long ikDataOffset = BitConverter.ToInt64(rdbData, pos + 24);
                 uint entryId = BitConverter.ToUInt32(rdbData, pos + 32);
                 uint resId = BitConverter.ToUInt32(rdbData, pos + 36);
                 uint origTkId = BitConverter.ToUInt32(rdbData, pos + 40);
                 uint flags = BitConverter.ToUInt32(rdbData, pos + 44);
 
-                long chunksize = ikChunkSize;
-                long aligned = chunksize;
+                long aligned = ikChunkSize;
                 if (aligned % 4 != 0) aligned += 4 - (aligned % 4);
 
                 // Only entries whose resource id is listed in the repack info and whose type id
@@ -651,7 +650,7 @@ namespace WoLongCZ
                     // The field at header offset 16 holds the length of the trailing path, so the
                     // tail is whatever lies between the header and that path. A negative result is
                     // clamped so that a malformed entry yields an empty tail.
-                    int tailLen = (int)(ikChunkSize - ikReserveSize - 48);
+                    int tailLen = (int)(ikChunkSize - ikPathSize - 48);
                     if (tailLen < 0) tailLen = 0;
                     byte[] tailData = new byte[tailLen];
                     if (tailLen > 0) Array.Copy(rdbData, pos + 48, tailData, 0, tailLen);
@@ -667,26 +666,26 @@ namespace WoLongCZ
                     // "1a2b30@400" plus a NUL, which is 11 bytes.
                     string pathHex = newDataOffset.ToString("x") + "@" + newSize.ToString("x");
                     byte[] pathASCII = System.Text.Encoding.ASCII.GetBytes(pathHex);
-                    byte[] ikEpath = new byte[pathASCII.Length + 1];
-                    Array.Copy(pathASCII, ikEpath, pathASCII.Length);
-                    int ikPathSize = ikEpath.Length;
+                    byte[] newPath = new byte[pathASCII.Length + 1];
+                    Array.Copy(pathASCII, newPath, pathASCII.Length);
+                    int newPathSize = newPath.Length;
 
                     // The chunk size covers the header, tail and path but not the zero padding
                     // added after them. The walk rounds this size up to 4 in the same way when it
                     // reads the entry.
-                    long newChunkSize = 48 + tailData.Length + ikPathSize;
+                    long newChunkSize = 48 + tailData.Length + newPathSize;
 
                     var entryData = new MemoryStream();
                     entryData.Write(System.Text.Encoding.ASCII.GetBytes("IDRK0000"), 0, 8);
                     entryData.Write(BitConverter.GetBytes(newChunkSize), 0, 8);
-                    entryData.Write(BitConverter.GetBytes((long)ikPathSize), 0, 8);
+                    entryData.Write(BitConverter.GetBytes((long)newPathSize), 0, 8);
                     entryData.Write(BitConverter.GetBytes(newOGTime), 0, 8);
                     entryData.Write(BitConverter.GetBytes(entryId), 0, 4);
                     entryData.Write(BitConverter.GetBytes(resId), 0, 4);
                     entryData.Write(BitConverter.GetBytes(TKID_G1N), 0, 4);
                     entryData.Write(BitConverter.GetBytes(flags), 0, 4);
                     entryData.Write(tailData, 0, tailData.Length);
-                    entryData.Write(ikEpath, 0, ikEpath.Length);
+                    entryData.Write(newPath, 0, newPath.Length);
                     while (entryData.Length % 4 != 0) entryData.WriteByte(0);
                     byte[] newEntry = entryData.ToArray();
 
